@@ -324,6 +324,8 @@ END;
                 if (m_ManagementThread == null || !m_ManagementThread.IsAlive)
                 {
                     log.DebugFormat("Creating new management thread for \"{0}\"", ConnectionString);
+                    // Shutdown stops only the thread that was running; unlike ShutdownAll it is not for good
+                    m_bShutdown = false;
                     m_ManagementThread = new Thread(() => TaskManagementEntry());
                     m_ManagementThread.IsBackground = true;
                     m_ManagementThread.Start();
