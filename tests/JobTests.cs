@@ -20,6 +20,7 @@ public static class Handlers
     public static ManualResetEventSlim  Gate = new ManualResetEventSlim();
     public static XElement              SeenStatus;
     public static string                StaleError;
+    public static int                   LastReported;
 
     public static void Ok(TaskEngine.TaskParams p)
     {
@@ -55,9 +56,10 @@ public static class Handlers
 
     public static void UntilCancelled(TaskEngine.TaskParams p)
     {
-        while (true)
+        for (int i = 1; ; i++)
         {
-            p.GetStatus();
+            p.SetStatus(new XElement("Status", new XElement("N", i)));
+            LastReported = i;
             Thread.Sleep(100);
         }
     }
@@ -239,16 +241,18 @@ public class JobTests : IDisposable
     }
 
     [Fact]
-    public void ACancelledTaskFailsAtItsNextStatusRead()
+    public void ACancelledTaskFailsAtItsNextStatusWriteWhichIsRolledBack()
     {
         TaskEngine engine = NewEngine();
+        Handlers.LastReported = 0;
         long taskID = engine.InitiateTask("UntilCancelled");
-        WaitFor(() => engine.GetTaskData(taskID).Status == _WebApp_BackgroundTask.STATUS.RUNNING);
+        WaitFor(() => Handlers.LastReported > 0);
 
         engine.CancelTask(taskID);
         _WebApp_BackgroundTask task = WaitForEnd(engine, taskID);
         Assert.Equal(_WebApp_BackgroundTask.STATUS.FAILED, task.Status);
         Assert.Contains("OperationCanceledException", task.ErrorDetail);
+        Assert.Equal("<Status><N>" + Handlers.LastReported + "</N></Status>", task.UserStatus.ToString(SaveOptions.DisableFormatting));
     }
 
     [Fact]
