@@ -290,8 +290,12 @@ public class JobTests : IDisposable
         engine.Shutdown();
         WaitFor(() => ManagementRow().ThreadGuid == null);
 
-        engine.Kick();
-        WaitFor(() => ManagementRow().ThreadGuid != null);
+        // The row is released just before the old thread exits, and Kick restarts only an exited thread
+        WaitFor(() =>
+        {
+            engine.Kick();
+            return ManagementRow().ThreadGuid != null;
+        });
         Assert.Equal(_WebApp_BackgroundTask.STATUS.SUCCEEDED, WaitForEnd(engine, engine.InitiateTask("Ok")).Status);
     }
 
