@@ -74,13 +74,9 @@ public class SqlDatabase
     {
         [SqlDataTypeOption.BigInt] = typeof(long),
         [SqlDataTypeOption.Int] = typeof(int),
-        [SqlDataTypeOption.Bit] = typeof(bool),
         [SqlDataTypeOption.UniqueIdentifier] = typeof(Guid),
         [SqlDataTypeOption.DateTime] = typeof(DateTime),
-        [SqlDataTypeOption.NVarChar] = typeof(string),
-        [SqlDataTypeOption.VarChar] = typeof(string),
-        [SqlDataTypeOption.NChar] = typeof(string),
-        [SqlDataTypeOption.Char] = typeof(string)
+        [SqlDataTypeOption.NVarChar] = typeof(string)
     };
 
     protected Dictionary<string, SqlTable>   m_Tables = new Dictionary<string, SqlTable>(StringComparer.OrdinalIgnoreCase);
@@ -443,8 +439,7 @@ public class SqlDatabase
             case "ISNULL":
                 return argument(0) ?? argument(1);
             case "DATEDIFF":
-                string part = ((IdentifierLiteral)call.Parameters[0]).Value.ToUpperInvariant();
-                if (part != "DAY" && part != "DD" && part != "D") throw new NotSupportedException("The stand-in has DATEDIFF by DAY only");
+                if (!((IdentifierLiteral)call.Parameters[0]).Value.Equals("DAY", StringComparison.OrdinalIgnoreCase)) throw new NotSupportedException("The stand-in has DATEDIFF by DAY only");
                 object start = argument(1), end = argument(2);
                 if (start == null || end == null) return null;
                 // DATEDIFF counts the day boundaries crossed, not whole days elapsed
@@ -479,7 +474,6 @@ public class SqlDatabase
         if (value is SqlXml xml) value = xml.Value;
         if (type == typeof(SqlXml)) return new SqlXml(XmlReader.Create(new StringReader((string)Coerce(value, typeof(string))), new XmlReaderSettings() { ConformanceLevel = ConformanceLevel.Fragment }));
         if (type == typeof(string)) return Convert.ToString(value, CultureInfo.InvariantCulture);
-        if (type == typeof(Guid)) return Guid.Parse((string)value);
         return Convert.ChangeType(value, type, CultureInfo.InvariantCulture);
     }
 
@@ -487,7 +481,6 @@ public class SqlDatabase
     protected static int? Compare(object first, object second)
     {
         if (first == null || second == null) return null;
-        if (first is SqlXml || second is SqlXml) throw new Exception("The XML data type cannot be compared or sorted.");
         if (first is int || first is long || second is int || second is long) return Convert.ToDecimal(first, CultureInfo.InvariantCulture).CompareTo(Convert.ToDecimal(second, CultureInfo.InvariantCulture));
         if (first is string firstText && second is string secondText) return string.Compare(firstText, secondText, StringComparison.OrdinalIgnoreCase);
         return Comparer<object>.Default.Compare(first, Coerce(second, first.GetType()));

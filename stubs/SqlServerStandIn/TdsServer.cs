@@ -99,7 +99,6 @@ public class TdsServer : IDisposable
                         break;
                     case 0x03: Rpc(reader, writer, session); break;
                     case 0x0E: TransactionRequest(reader, writer, session); break;
-                    case 0x06: WriteDone(writer, 0xFD, 0x20, 0); break;    // attention: acknowledged
                     default: throw new NotSupportedException("The stand-in does not take TDS messages of type " + type);
                 }
                 Send(stream, ((MemoryStream)writer.BaseStream).ToArray());
@@ -349,11 +348,8 @@ public class TdsServer : IDisposable
         switch (type)
         {
             case 0x26:                                  // INTN
-                Type intType = (size == 8) ? typeof(long) : typeof(int);
-                object number = (data.Length == 8) ? BitConverter.ToInt64(data) : (data.Length == 4) ? BitConverter.ToInt32(data) : (data.Length == 2) ? BitConverter.ToInt16(data) : (data.Length == 1) ? data[0] : (object)null;
-                return new SqlVariable() { Type = intType, Value = SqlDatabase.Coerce(number, intType) };
-            case 0x68:                                  // BITN
-                return new SqlVariable() { Type = typeof(bool), Value = (data.Length == 0) ? null : (object)(data[0] != 0) };
+                if (size == 8) return new SqlVariable() { Type = typeof(long), Value = (data.Length == 0) ? null : (object)BitConverter.ToInt64(data) };
+                return new SqlVariable() { Type = typeof(int), Value = (data.Length == 0) ? null : (object)BitConverter.ToInt32(data) };
             case 0x24:                                  // UNIQUEIDENTIFIER
                 return new SqlVariable() { Type = typeof(Guid), Value = (data.Length == 0) ? null : (object)new Guid(data) };
             case 0x6F:                                  // DATETIMEN: days since 1900 and 1/300 seconds
@@ -366,7 +362,6 @@ public class TdsServer : IDisposable
     {
         if (type == typeof(long)) writer.Write(new byte[] { 0x26, 8 });
         else if (type == typeof(int)) writer.Write(new byte[] { 0x26, 4 });
-        else if (type == typeof(bool)) writer.Write(new byte[] { 0x68, 1 });
         else if (type == typeof(Guid)) writer.Write(new byte[] { 0x24, 16 });
         else if (type == typeof(DateTime)) writer.Write(new byte[] { 0x6F, 8 });
         else
@@ -390,9 +385,6 @@ public class TdsServer : IDisposable
         {
             writer.Write((byte)4);
             writer.Write(intValue);
-        } else if (value is bool boolValue)
-        {
-            writer.Write(new byte[] { 1, (byte)(boolValue ? 1 : 0) });
         } else if (value is Guid guidValue)
         {
             writer.Write((byte)16);
@@ -418,7 +410,7 @@ public class TdsServer : IDisposable
 
     protected static bool IsText(Type type)
     {
-        return type != typeof(long) && type != typeof(int) && type != typeof(bool) && type != typeof(Guid) && type != typeof(DateTime);
+        return type != typeof(long) && type != typeof(int) && type != typeof(Guid) && type != typeof(DateTime);
     }
 }
 }
