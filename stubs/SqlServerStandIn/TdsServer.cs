@@ -3,7 +3,6 @@
 // transactions), a thread for each connection.
 using System;
 using System.Collections.Generic;
-using System.Data.SqlTypes;
 using System.IO;
 using System.Linq;
 using System.Net;
