@@ -49,7 +49,7 @@ public class TaskEngine
 
     public sealed class TaskCancelToken
     {
-        private bool    m_bCancel = false;
+        private volatile bool m_bCancel = false;
 
         public void Cancel()
         {
@@ -1113,6 +1113,13 @@ WHERE (TaskID = @taskID) AND (ThreadGuid = @threadGuid)
         {
             log.ErrorFormat("Unable to save the final task {0} state!", threadParams.TaskInfo.TaskID);
             log.SqlException(exc, null);
+        }
+
+        // The finished thread leaves the map only after its final state is written, so a pass in
+        // between still finds it and doesn't relaunch the task.
+        lock (m_ThreadMap)
+        {
+            m_ThreadMap.Remove(threadParams.TaskInfo.ThreadGuid.Value);
         }
     }
 
