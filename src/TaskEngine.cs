@@ -351,7 +351,7 @@ END;
         m_bShutdown = true;
 
         m_CheckStatusEvent.Set();
-   }
+    }
 
     //-------------------------------------------------------------------------------------------------------------------------
 
@@ -776,10 +776,8 @@ WHERE TaskID = @taskID;
         const int WORKER_TIMEOUT_SECONDS = 30;
         TimeSpan INACTIVITY_HANDLE_TIMEOUT = TimeSpan.FromMinutes(15);
 
-        bool
-        bFirstException = false;
-        bool
-        bEnterWorkerLoop = false;
+        bool     bFirstException = false;
+        bool     bEnterWorkerLoop = false;
         Guid     threadGuid = Guid.NewGuid();
         LastActiveTime = DateTime.UtcNow;           // this keeps the task engine alive in the app container
 
