@@ -977,7 +977,7 @@ UPDATE {TABLE}
 SET Status = @status, ThreadGuid = @threadGuid, LastActiveTime = @now, StartTime = ISNULL(StartTime, @now)
 WHERE MethodName IS NULL;
 ";
-                            SqlParameter statusParam = DbExtensions.MakeSqlParameter("@status", 1, ParameterDirection.Input);
+                            SqlParameter statusParam = DbExtensions.MakeSqlParameter("@status", (int)_WebApp_BackgroundTask.STATUS.RUNNING, ParameterDirection.Input);
                             SqlParameter threadGuidParam = DbExtensions.MakeSqlParameter("@threadGuid", threadGuid, ParameterDirection.Input);
 
                             proc.ExecuteSqlCommand(StringEx.Format(sMANAGE_SQL, tableArgs), statusParam, threadGuidParam);
