@@ -608,11 +608,11 @@ ELSE SET @taskId = -1;
             lock (m_ThreadMap)
             {
                 // Sanity checks on current status
-                TaskActiveThread taskInfo;
+                TaskActiveThread taskThread;
                 // A RUNNING row still needs launching when this engine has no live thread for its
                 // ThreadGuid, for example after another server instance took over management or
                 // this process restarted.
-                if (task.ThreadGuid == null || !m_ThreadMap.TryGetValue(task.ThreadGuid.Value, out taskInfo) || !taskInfo.m_Thread.IsAlive)
+                if (task.ThreadGuid == null || !m_ThreadMap.TryGetValue(task.ThreadGuid.Value, out taskThread) || !taskThread.m_Thread.IsAlive)
                     bNeedsLaunching = true;
             }
 
@@ -626,9 +626,9 @@ ELSE SET @taskId = -1;
             {
                 lock (m_ThreadMap)
                 {
-                    TaskActiveThread taskInfo;
+                    TaskActiveThread taskThread;
 
-                    if (m_ThreadMap.TryGetValue(task.ThreadGuid.Value, out taskInfo))
+                    if (m_ThreadMap.TryGetValue(task.ThreadGuid.Value, out taskThread))
                     {
                         //
                         // We want to make sure that this thread is terminated, but we can't use
@@ -644,7 +644,7 @@ ELSE SET @taskId = -1;
                         // Thus, the solution is to signal it by a cancellation token object that
                         // avoids accessing the thread at all.
                         //
-                        taskInfo.m_CancellationToken.Cancel();  // tell it to go away, but don't block
+                        taskThread.m_CancellationToken.Cancel();  // tell it to go away, but don't block
                         // The old thread is only signalled, never joined; once it touches the
                         // database it finds its ThreadGuid replaced and gets
                         // OperationCanceledException from the state calls.
@@ -740,18 +740,18 @@ WHERE TaskID = @taskID;
             //
             if (startParams != null)
             {
-                TaskActiveThread taskInfo = new TaskActiveThread() { m_Thread = new Thread(startParams), m_CancellationToken = taskParams.CancellationToken };
-                taskInfo.m_Thread.IsBackground = UseBackgroundThreads;
+                TaskActiveThread taskThread = new TaskActiveThread() { m_Thread = new Thread(startParams), m_CancellationToken = taskParams.CancellationToken };
+                taskThread.m_Thread.IsBackground = UseBackgroundThreads;
 
                 lock (m_ThreadMap)
                 {
                     // The thread is added to the map before Start so a cancellation pass that runs
                     // right away can find it.
-                    m_ThreadMap.Add(task.ThreadGuid.Value, taskInfo);
+                    m_ThreadMap.Add(task.ThreadGuid.Value, taskThread);
                 }
 
                 log.InfoFormat("Starting a new {0} thread ({1})", task.MethodName, task.ThreadGuid.Value);
-                taskInfo.m_Thread.Start();
+                taskThread.m_Thread.Start();
 
                 //
                 // Set return value
