@@ -575,9 +575,8 @@ ELSE SET @taskId = -1;
             newTaskInitTimeParam
         };
 
-        string sTableName = typeof(_WebApp_BackgroundTask).GetTableName();
         proc.ExecuteSqlCommand(
-                        string.Format(sINSERT_SQL, sTableName),
+                        string.Format(sINSERT_SQL, typeof(_WebApp_BackgroundTask).GetTableName()),
                         sqlParams
                     );
 
