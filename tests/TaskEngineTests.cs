@@ -96,13 +96,13 @@ public static class OtherHandlers
     }
 }
 
-/// <summary>One test for each job of TaskEngine, each on a SQL Server stand-in of its own, then the error paths.</summary>
-public class JobTests : IDisposable
+/// <summary>One test for each use of TaskEngine, each on a SQL Server stand-in of its own, then the error paths.</summary>
+public class TaskEngineTests : IDisposable
 {
     private readonly TdsServer          m_Server = new TdsServer(0);
     private readonly List<TaskEngine>   m_Engines = new List<TaskEngine>();
 
-    public JobTests()
+    public TaskEngineTests()
     {
         m_Server.RunScript(Path.Combine(AppContext.BaseDirectory, "sql", "Schema.sql"));
         Handlers.Gate.Reset();
